@@ -1,0 +1,13 @@
+using System.Windows.Markup;
+using Point = System.Windows.Point;
+
+namespace AtlasPacker
+{
+    public static class AtlasConsts
+    {
+        /// <summary>
+        /// Written as a float literal, so it keeps only float precision.
+        /// </summary>
+        public const float surfaceToulerance = 0.0000000001f;
+    }
+}
