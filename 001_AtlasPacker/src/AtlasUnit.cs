@@ -678,7 +678,7 @@ namespace AtlasPacker
                     for (int t = 0; t < OutTextureNames.Count; ++t)
                     {
                         MagickImage texture = null;
-                        texture = new MagickImage(ConvertColor(OutTextureNames[t].BackgroundColor), TargetWidth, TargetHeight);
+                        texture = new MagickImage(ConvertColor(OutTextureNames[t].BackgroundColor), (uint)TargetWidth, (uint)TargetHeight);
                         if (texture == null)
                         {
                             texture.Dispose(); return;
@@ -808,8 +808,8 @@ namespace AtlasPacker
                 // own path and fill color.
                 if (texInfo == null)
                     texInfo = tInfo;
-                MagickImage background = new MagickImage(ConvertColor(texInfo.BackgroundColor), (int)item.AtlasPixelSize.X, (int)item.AtlasPixelSize.Y);
-                IMagickImage alpha = null;
+                MagickImage background = new MagickImage(ConvertColor(texInfo.BackgroundColor), (uint)item.AtlasPixelSize.X, (uint)item.AtlasPixelSize.Y);
+                IMagickImage<byte> alpha = null;
                 // Without a file on disk, the plain fill-color image stands in for the texture.
                 // Its alpha is the fill color's alpha.
                 if (!System.IO.File.Exists(texInfo.Path))
@@ -826,7 +826,7 @@ namespace AtlasPacker
                 // The alpha is split off before HasAlpha is turned off below. It is then resized
                 // and rotated alongside the color image and copied back, so transparency survives
                 // both steps.
-                alpha.Alpha(AlphaOption.Extract);
+                alpha.Alpha(AlphaAction.Extract);
                 if (targetTexture == null)
                 {
                     targetTexture.Dispose();
@@ -839,7 +839,7 @@ namespace AtlasPacker
                 var itemRotation = item.rotation;
                 item.rotation = 0;
                 // Resize texture to fit atlas dimmentions
-                MagickGeometry geometry = new MagickGeometry((int)item.AtlasPixelSize.X, (int)item.AtlasPixelSize.Y);
+                MagickGeometry geometry = new MagickGeometry((uint)item.AtlasPixelSize.X, (uint)item.AtlasPixelSize.Y);
                 geometry.IgnoreAspectRatio = true;
                 targetTexture.HasAlpha = false;
                 targetTexture.Resize(geometry);
@@ -855,44 +855,44 @@ namespace AtlasPacker
                 // Alpha is taken again because padding and background composition have changed the
                 // image.
                 alpha = targetTexture.Clone();
-                alpha.Alpha(AlphaOption.Extract);
-                IMagickImage alphaChannel = image.Clone();
-                alphaChannel.Alpha(AlphaOption.Extract);
+                alpha.Alpha(AlphaAction.Extract);
+                IMagickImage<byte> alphaChannel = image.Clone();
+                alphaChannel.Alpha(AlphaAction.Extract);
                 // With alpha off, Over replaces the atlas colors in the item's area outright,
                 // keeping the color under transparent pixels. The alpha is composited separately
                 // onto a copy of the atlas alpha and copied back.
                 targetTexture.HasAlpha = false;
-                image.Composite(targetTexture, atlas_pos, CompositeOperator.Over);
-                alphaChannel.Composite(alpha, atlas_pos, CompositeOperator.Over);
+                image.Composite(targetTexture, (int)atlas_pos.X, (int)atlas_pos.Y, CompositeOperator.Over);
+                alphaChannel.Composite(alpha, (int)atlas_pos.X, (int)atlas_pos.Y, CompositeOperator.Over);
                 image.Composite(alphaChannel, CompositeOperator.CopyAlpha);
                 item.rotation = itemRotation;
             }
 
             private static void AddPadding(AtlasUnit item, MagickImage targetTexture)
             {
-                IMagickImage boardCopy = targetTexture.Clone();
+                IMagickImage<byte> boardCopy = targetTexture.Clone();
                 // Each pass pastes the original, shrunk by 2*i pixels, at offset (i, i), leaving a
                 // ring i pixels wide filled by the previous, larger copy. A 64-pixel item with
                 // padding 2 ends with its content in 60 pixels at (2, 2), with its edges stretched
                 // out into the border. Padding 0 leaves the image unchanged.
                 for (int i = 1; i <= item.Padding; i++)
                 {
-                    IMagickImage bleedShrinked = boardCopy.Clone();
-                    MagickGeometry geometry = new MagickGeometry(0, 0, targetTexture.Width - (i * 2), targetTexture.Height - (i * 2));
+                    IMagickImage<byte> bleedShrinked = boardCopy.Clone();
+                    MagickGeometry geometry = new MagickGeometry(0, 0, (uint)(targetTexture.Width - (i * 2)), (uint)(targetTexture.Height - (i * 2)));
                     geometry.IgnoreAspectRatio = true;
                     bleedShrinked.Resize(geometry);
-                    targetTexture.Composite(bleedShrinked, new PointD(i, i));
+                    targetTexture.Composite(bleedShrinked, i, i);
                     bleedShrinked.Dispose();
                 }
             }
 
             private MagickImage ComposeWithBackground(MagickImage targetTexture, TextureInfo textureInfo, MagickImage background)
             {
-                IMagickImage source = targetTexture.Clone();
+                IMagickImage<byte> source = targetTexture.Clone();
 
                 // The background goes under the texture while the texture's own alpha is copied
                 // back last. Transparent areas take the fill color in RGB but stay transparent.
-                source.Alpha(AlphaOption.Off);
+                source.Alpha(AlphaAction.Off);
                 source.Composite(background, CompositeOperator.Atop);
                 source.Composite(targetTexture, CompositeOperator.Over);
                 source.Composite(targetTexture, CompositeOperator.CopyAlpha);

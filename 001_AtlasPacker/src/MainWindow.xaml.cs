@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Xceed.Wpf.Toolkit.PropertyGrid;
-using AtlasUnit.Atlas;
+using static AtlasPacker.AtlasUnit.Atlas;
 
 namespace AtlasPacker
 {

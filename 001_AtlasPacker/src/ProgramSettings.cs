@@ -15,6 +15,7 @@ namespace AtlasPacker
         private ObservableCollection<AtlasSettings> listOfPresets = new ObservableCollection<AtlasSettings>();
         private int defaultPresetIndex;
         private bool openDestinationFolderWhenBakeFinished = true;
+        private string updateInfoUrl = "";
 
         public SortMode SortMode = SortMode.BySizeAndName;
 
@@ -90,6 +91,10 @@ namespace AtlasPacker
         public ObservableCollection<AtlasSettings> ListOfPresets { get => listOfPresets; set => listOfPresets = value; }
         public int DefaultPresetIndex { get => defaultPresetIndex; set => defaultPresetIndex = value; }
         public bool OpenDestinationFolderWhenBakeFinished { get => openDestinationFolderWhenBakeFinished; set => openDestinationFolderWhenBakeFinished = value; }
+        /// <summary>
+        /// The address or file path of the UpdateInfo XML that the about and donate screens show.
+        /// </summary>
+        public string UpdateInfoUrl { get => updateInfoUrl; set => updateInfoUrl = value; }
         /// <summary>
         /// Derived from the list and the index, so it is kept out of the XML.
         /// </summary>

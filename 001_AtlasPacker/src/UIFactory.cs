@@ -133,7 +133,7 @@ namespace AtlasPacker
             binding5.Source = item;
             binding5.Mode = BindingMode.OneWay;
             binding5.Converter = new System.Windows.Controls.BooleanToVisibilityConverter();
-            unitView.LockingIndicator.SetBinding(Grid.VisibilityProperty, binding5);
+            unitView.LockingIndicator.SetBinding(UIElement.VisibilityProperty, binding5);
 
             // A UnitSize change does not come from the item, so the four geometry bindings are
             // re-read by hand to rescale the tile.
