@@ -278,6 +278,7 @@ namespace AtlasPacker
                     case "TexturesSet":
                         textures = ReadTextures(reader);
                         texturesSet = new ListPropertyGridAdapter(textures);
+                        texturesSet.OnElementChanged += TexturesSet_OnElementChanged;
                         break;
                 }
             }
@@ -464,7 +465,7 @@ namespace AtlasPacker
                         {
                             foreach (var name in e.NewItems)
                             {
-                                item.textures.Add((TextureInfo)name);
+                                item.textures.Add(new TextureInfo((TextureInfo)name));
                             }
                         }
 
@@ -738,18 +739,19 @@ namespace AtlasPacker
 
             string TransformToXml(AtlasUnit item)
             {
-                // Padding converted to UV units of the atlas width: padding 2 on a 1024-pixel-wide
-                // atlas gives about 0.00195. Both axes use this value.
+                // Padding converted to UV units, of the atlas width for u and of its height for v:
+                // padding 2 on a 1024-pixel-wide atlas gives about 0.00195.
                 float halfAtlasPixel = (float)item.padding / item.atlas.TargetWidth;
+                float halfAtlasPixelV = (float)item.padding / item.atlas.TargetHeight;
                 // Scale is the item's share of the atlas minus padding on both sides, and u is
                 // shifted in by one padding. v is flipped to count from the bottom: 1 minus the
                 // item's bottom edge. Rotation is written negated.
                 return string.Format("  <object name=\"{0}\" scaleX=\"{1}\" scaleY=\"{2}\" u=\"{3}\" v=\"{4}\" rotation=\"{5}\" />",
                     item.ObjectName,
                     (item.Width * UnitSize / settings.Aspect.Width) - (halfAtlasPixel * 2),
-                    (item.Height * UnitSize / settings.Aspect.Height) - (halfAtlasPixel * 2),
+                    (item.Height * UnitSize / settings.Aspect.Height) - (halfAtlasPixelV * 2),
                     (item.X * UnitSize / settings.Aspect.Width + halfAtlasPixel),
-                    1 - ((item.Y * UnitSize / settings.Aspect.Height - halfAtlasPixel) + ((item.Height * UnitSize / settings.Aspect.Height))),
+                    1 - ((item.Y * UnitSize / settings.Aspect.Height - halfAtlasPixelV) + ((item.Height * UnitSize / settings.Aspect.Height))),
                     -item.rotation);
             }
 

@@ -65,7 +65,7 @@ namespace AtlasPacker
             var propertyItem     = (PropertyItem)e.OriginalSource;
             PropertyInfo propInfo = selectedType.GetProperty(propertyItem.PropertyDescriptor.Name);
 
-            if (propInfo != null)
+            if (propInfo != null && propInfo.CanWrite)
             {
                 foreach (var selected in atlasViewControl.GetSelection())
                 {
@@ -590,7 +590,7 @@ namespace AtlasPacker
 
         private void SettingsButton_Click(object sender, RoutedEventArgs e)
         {
-
+            pgv.SelectedObject = AtlasPackerApp.Settings;
         }
 
         private void InfoButton_Click(object sender, RoutedEventArgs e)
