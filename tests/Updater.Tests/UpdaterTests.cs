@@ -71,9 +71,14 @@ namespace Updater.Tests
                 {
                     writer.Write("level 2");
                 }
-                using (var writer = new StreamWriter(zip.CreateEntry("../escaped.txt").Open()))
+                // Entries that climb out, into a sibling whose name starts like the folder's, or
+                // to a rooted path are all skipped.
+                foreach (string name in new[] { "../escaped.txt", "../download2/escaped.txt", Path.Combine(root, "rooted.txt") })
                 {
-                    writer.Write("outside");
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    {
+                        writer.Write("outside");
+                    }
                 }
             }
 
@@ -82,6 +87,8 @@ namespace Updater.Tests
             Assert.Equal("level 2", File.ReadAllText(Path.Combine(download, "data", "level.txt")));
             Assert.True(File.Exists(Path.Combine(download, "Updater.exe")));
             Assert.False(File.Exists(Path.Combine(root, "escaped.txt")));
+            Assert.False(File.Exists(Path.Combine(root, "download2", "escaped.txt")));
+            Assert.False(File.Exists(Path.Combine(root, "rooted.txt")));
             Assert.False(File.Exists(archive));
 
             // The unpacked Updater runs on its own and copies the update into the program folder.
