@@ -44,11 +44,6 @@ namespace AtlasPacker
             return properties;
         }
 
-        public override PropertyDescriptorCollection GetProperties(Attribute[] attributes)
-        {
-            return GetProperties();
-        }
-
         private void Watch(TextureInfo texture)
         {
             texture.PropertyChanged -= Texture_PropertyChanged;
