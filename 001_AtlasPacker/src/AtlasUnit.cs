@@ -1238,7 +1238,6 @@ namespace AtlasPacker
                         // A missing file returns null and leaves CurrentProject unchanged.
                         return null;
                     }
-                    currentProject = new Project();
                     XmlSerializer deserializer = new XmlSerializer(typeof(Project), "");
                     var reader = new System.IO.FileStream(path, System.IO.FileMode.Open);
                     try
@@ -1246,6 +1245,7 @@ namespace AtlasPacker
                         currentProject = (Project)deserializer.Deserialize(reader);
                     }catch(Exception)
                     {
+                        // A file that is not a project leaves CurrentProject unchanged.
                         reader.Close();
                         return currentProject;
                     }
