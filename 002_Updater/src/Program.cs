@@ -95,7 +95,11 @@ namespace Updater
                 }
                 catch (Exception exception)
                 {
+                    // A failed entry stops the update: the archive is kept for a retry and
+                    // nothing is launched.
                     System.Console.WriteLine(exception.Message);
+                    archive.Dispose();
+                    return;
                 }
             }
 
@@ -123,8 +127,8 @@ namespace Updater
             System.Console.WriteLine("Launcinging updater: " + updaterPath);
 
             // AppPath of this process becomes the install target given to the new updater's -I
-            // mode.
-            string args = "-I " + AppPath;
+            // mode, quoted so that a folder with spaces stays one argument.
+            string args = "-I \"" + AppPath + "\"";
             Launch(updaterPath, args);
         }
         

@@ -60,7 +60,8 @@ namespace Updater.Tests
         [Fact]
         public void UnpackExtractsBesideTheArchiveAndStartsTheUnpackedUpdater()
         {
-            string program = Folder("program");
+            // A space in the program's folder must not split the path handed to the new Updater.
+            string program = Folder("program files");
             File.Copy(UpdaterExe, Path.Combine(program, "Updater.exe"));
             string download = Folder("download");
             string archive = Path.Combine(download, "update.zip");
