@@ -108,7 +108,7 @@ namespace AtlasPacker
             get
             {
                 // A non-positive height returns a large sentinel instead of dividing by zero.
-                return height <= 0 ? 9999999 : width / height;
+                return height <= 0 ? 9999999 : (double)width / height;
             }
         }
 
@@ -350,13 +350,15 @@ namespace AtlasPacker
             writer.WriteElementString("ObjectName", objectName);
             writer.WriteElementString("Width", Width.ToString());
             writer.WriteElementString("Height", Height.ToString());
-            writer.WriteElementString("X", X.ToString());
-            writer.WriteElementString("Y", Y.ToString());
+            // Floats are written in the invariant form that ReadElementContentAsFloat reads back,
+            // whatever the locale's decimal separator.
+            writer.WriteElementString("X", XmlConvert.ToString(X));
+            writer.WriteElementString("Y", XmlConvert.ToString(Y));
             writer.WriteElementString("Padding", Padding.ToString());
             writer.WriteElementString("Rotation", unitRotation.ToString());
             writer.WriteStartElement("Position");
-            writer.WriteElementString("X", position.X.ToString());
-            writer.WriteElementString("Y", position.Y.ToString());
+            writer.WriteElementString("X", XmlConvert.ToString(position.X));
+            writer.WriteElementString("Y", XmlConvert.ToString(position.Y));
             writer.WriteEndElement();
             writer.WriteStartElement("TexturesSet");
             foreach (TextureInfo textureinfo in textures)
@@ -690,6 +692,7 @@ namespace AtlasPacker
                             // A channel whose name fails validation is skipped, but its units
                             // still count toward progress.
                             processedUnits += items.Count;
+                            texture.Dispose();
                             continue;
                         }
                         foreach (AtlasUnit it in Items)
@@ -700,6 +703,7 @@ namespace AtlasPacker
                         }
 
                         SaveMergedTexture(texture, outName);
+                        texture.Dispose();
                     }
                     WriteMergedFileInfo();
                     AtlasPackerApp.OpenDestinationFolder(DestinationFolder);
@@ -747,7 +751,7 @@ namespace AtlasPacker
                 // shifted in by one padding. v is flipped to count from the bottom: 1 minus the
                 // item's bottom edge. Rotation is written negated.
                 return string.Format("  <object name=\"{0}\" scaleX=\"{1}\" scaleY=\"{2}\" u=\"{3}\" v=\"{4}\" rotation=\"{5}\" />",
-                    item.ObjectName,
+                    System.Security.SecurityElement.Escape(item.ObjectName),
                     (item.Width * UnitSize / settings.Aspect.Width) - (halfAtlasPixel * 2),
                     (item.Height * UnitSize / settings.Aspect.Height) - (halfAtlasPixelV * 2),
                     (item.X * UnitSize / settings.Aspect.Width + halfAtlasPixel),
@@ -816,12 +820,22 @@ namespace AtlasPacker
                 // Its alpha is the fill color's alpha.
                 if (!System.IO.File.Exists(texInfo.Path))
                 {
+                    targetTexture.Dispose();
                     targetTexture = background;
                     alpha = background.Clone();
                 }
                 else
                 {
-                    targetTexture.Read(texInfo.Path);
+                    try
+                    {
+                        targetTexture.Read(texInfo.Path);
+                    }
+                    catch (MagickException)
+                    {
+                        // A file Magick.NET can't read is baked as a missing file is.
+                        targetTexture.Dispose();
+                        targetTexture = background;
+                    }
                     alpha = targetTexture.Clone();
                 }
 
@@ -849,13 +863,16 @@ namespace AtlasPacker
                 targetTexture.Rotate(itemRotation);
                 alpha.Rotate(itemRotation);
                 targetTexture.Composite(alpha, CompositeOperator.CopyAlpha);
+                var textureWithAlpha = targetTexture;
                 targetTexture = ComposeWithBackground(targetTexture, texInfo, background);
+                textureWithAlpha.Dispose();
                 AddPadding(item, targetTexture);
                 // Grid units to atlas pixels. Example: X 2, UnitSize 0.25, TargetWidth 1024 and
                 // aspect width 2 give 2 * 0.25 * 1024 / 2 = 256.
                 PointD atlas_pos = new PointD(item.X * UnitSize * TargetWidth / settings.Aspect.Width, item.Y * UnitSize * TargetHeight / settings.Aspect.Height);
                 // Alpha is taken again because padding and background composition have changed the
                 // image.
+                alpha.Dispose();
                 alpha = targetTexture.Clone();
                 alpha.Alpha(AlphaAction.Extract);
                 IMagickImage<byte> alphaChannel = image.Clone();
@@ -868,6 +885,12 @@ namespace AtlasPacker
                 alphaChannel.Composite(alpha, (int)atlas_pos.X, (int)atlas_pos.Y, CompositeOperator.Over);
                 image.Composite(alphaChannel, CompositeOperator.CopyAlpha);
                 item.rotation = itemRotation;
+                // Every image made for this unit is released. When background stood in for a
+                // missing file it was released above, and a second Dispose does nothing.
+                targetTexture.Dispose();
+                background.Dispose();
+                alpha.Dispose();
+                alphaChannel.Dispose();
             }
 
             private static void AddPadding(AtlasUnit item, MagickImage targetTexture)
@@ -886,6 +909,7 @@ namespace AtlasPacker
                     targetTexture.Composite(bleedShrinked, i, i);
                     bleedShrinked.Dispose();
                 }
+                boardCopy.Dispose();
             }
 
             private MagickImage ComposeWithBackground(MagickImage targetTexture, TextureInfo textureInfo, MagickImage background)
@@ -899,7 +923,9 @@ namespace AtlasPacker
                 source.Composite(targetTexture, CompositeOperator.Over);
                 source.Composite(targetTexture, CompositeOperator.CopyAlpha);
 
-                return new MagickImage(source);
+                var composed = new MagickImage(source);
+                source.Dispose();
+                return composed;
             }
 
             public AtlasUnit GetMinimalUnit()
@@ -1243,10 +1269,12 @@ namespace AtlasPacker
                     try
                     {
                         currentProject = (Project)deserializer.Deserialize(reader);
-                    }catch(Exception)
+                    }catch(Exception e)
                     {
-                        // A file that is not a project leaves CurrentProject unchanged.
+                        // A file that is not a project leaves CurrentProject unchanged, and the
+                        // error is shown.
                         reader.Close();
+                        System.Windows.MessageBox.Show(e.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         return currentProject;
                     }
                     reader.Close();

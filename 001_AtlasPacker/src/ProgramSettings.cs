@@ -43,6 +43,7 @@ namespace AtlasPacker
             }
             catch (Exception e)
             {
+                System.Windows.MessageBox.Show(e.Message, "Settings not saved", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
 
@@ -65,7 +66,8 @@ namespace AtlasPacker
 
                 try
                 {
-                    using (var file = new FileStream(path, FileMode.Open))
+                    // Read access only, so a file another program holds open can still be read.
+                    using (var file = new FileStream(path, FileMode.Open, FileAccess.Read))
                     {
                         var settings = (ProgramSettings)xmlser.Deserialize(file);
 
@@ -77,11 +79,18 @@ namespace AtlasPacker
 
                 catch (Exception e)
                 {
+                    // A file that is not valid settings XML is kept as a backup, so its presets
+                    // are not lost when the defaults below replace it.
+                    if (e is InvalidOperationException)
+                    {
+                        File.Copy(path, path + ".bak", true);
+                        System.Windows.MessageBox.Show(e.Message + " The file was kept as " + path + ".bak.", "Settings not read", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                    }
                 }
             }
 
-            // Reached when the file is missing or cannot be deserialized; an unreadable file is
-            // then overwritten with defaults.
+            // Reached when the file is missing or cannot be read; it is then overwritten with
+            // defaults.
             return GenerateSettingsFile(path);
         }
         #endregion

@@ -47,12 +47,13 @@ namespace AtlasPacker
         public void Select(Rect r)
         {
             // Adds to the existing selection without clearing it; entries touching or inside the
-            // rectangle count, and no duplicate check is made here.
+            // rectangle count, and Add keeps an entry that is already selected from being listed
+            // twice.
             foreach (AtlasUnit item in atlas.Items)
             {
                 Rect r1 = GetRect(item);
                 if (r.IntersectsWith(r1) || r.Contains(r1))
-                    selectedUnits.Add(item);
+                    Add(item);
             }
         }
 

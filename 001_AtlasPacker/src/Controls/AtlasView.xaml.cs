@@ -95,12 +95,6 @@ namespace AtlasPacker.Controls
                 UnbindFromAtlas();
                 SetValue(AtlasSourceProperty, value);
                 BindToAtlas();
-
-                // Reset drops all old views first, so the Add below builds views only for the new
-                // atlas items.
-                RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-                RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, AtlasSource.Items));
-
             }
         }
 
@@ -155,6 +149,7 @@ namespace AtlasPacker.Controls
                 {
                     _atlas.Items.CollectionChanged -= (_atlas_CollectionChanged);
                 }
+                _atlas.OnAsyncFinished -= new AtlasUnit.Atlas.FreezeDelegate(_atlas_OnFreeze);
             }
         }
 
@@ -244,6 +239,12 @@ namespace AtlasPacker.Controls
             // previous atlas stays selected.
             AtlasView.selection = new Selection(AtlasView._atlas);
             AtlasView.BindToAtlas();
+
+            // Views are rebuilt here, so an atlas set through a binding gets them as well as one
+            // set through the property. Reset drops all old views first, so the Add below builds
+            // views only for the new atlas items.
+            AtlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            AtlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, AtlasView.AtlasSource.Items));
         }
 
         private void _atlas_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -357,7 +358,8 @@ namespace AtlasPacker.Controls
                 return;
             }
             var odItems = e.OldItems;
-            var niItems = e.NewItems;
+            // A copy, because the event's NewItems list is read-only and a move is taken out of it.
+            var niItems = e.NewItems == null ? null : new System.Collections.ArrayList(e.NewItems);
 
             if (odItems != null)
             {

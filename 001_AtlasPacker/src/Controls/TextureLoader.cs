@@ -1,5 +1,6 @@
 using ImageMagick;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
@@ -19,10 +20,10 @@ namespace AtlasPacker.Controls
 
 			private int m_TotalCount;
 
-			private Queue<Request> m_queue;
+			private ConcurrentQueue<Request> m_queue;
 
 			private LoaderTask() { }
-			public LoaderTask(Queue<Request> queue)
+			public LoaderTask(ConcurrentQueue<Request> queue)
 			{
 				m_queue = queue;
 			}
@@ -41,11 +42,21 @@ namespace AtlasPacker.Controls
 
 					m_TotalCount = Math.Max(m_TotalCount, m_queue.Count);
 
-					Request next = m_queue.Dequeue();
+					// The UI thread enqueues while this task dequeues, so the queue is a concurrent one.
+					m_queue.TryDequeue(out Request next);
 					// Progress is one minus the remaining share: with 4 queued and 3 left after
 					// dequeue, it reports 0.25.
 					Settings.ProgressCallback?.Invoke($"Loading Texture {next.TextureName}", 1 - (float)(m_queue.Count) / m_TotalCount);
-					next.Execute();
+					try
+					{
+						next.Execute();
+					}
+					catch (MagickException)
+					{
+						// A file Magick.NET can't read gives no preview, as a missing file does, and
+						// the loader goes on with the next request.
+						next.InvokeCallback();
+					}
 					Settings.ProgressCallback?.Invoke("Done", 0);
 				}
 			}
@@ -134,12 +145,12 @@ namespace AtlasPacker.Controls
 
 		static TextureLoader()
 		{
-			queue = new Queue<Request>();
+			queue = new ConcurrentQueue<Request>();
 			loaderObject = new LoaderTask(queue);
 			loaderProcess = new Task(loaderObject.Execute);
 		}
 
-		static Queue<Request> queue;
+		static ConcurrentQueue<Request> queue;
 		private static LoaderTask loaderObject;
 		private static Task loaderProcess;
 

@@ -240,7 +240,7 @@ namespace AtlasPacker
                 UIElement sourceElement = atlasViewControl.targetCanvas;
 
                 // Determine the point under the mouse pointer
-                Point startPoint            = window.TranslatePoint(selectionPoint, sourceElement);
+                Point startPoint            = grid.TranslatePoint(selectionPoint, sourceElement);
                 Point endPoint              = window.TranslatePoint(e.GetPosition(window), sourceElement);
 
                 // Rect built from two points orders the corners itself, so a drag in any direction
@@ -620,6 +620,11 @@ namespace AtlasPacker
             {
                 e.Effects = System.Windows.DragDropEffects.Copy;
             }
+            else
+            {
+                e.Effects = System.Windows.DragDropEffects.None;
+            }
+            e.Handled = true;
         }
 
         /// <summary>
@@ -648,6 +653,8 @@ namespace AtlasPacker
         private void grid_Drop(object sender, System.Windows.DragEventArgs e)
         {
             string[] files = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
+            if (!CanOpenTextures(files))
+                return;
             // The items created from the dropped files become the new selection.
             atlasViewControl.Select(project.Atlas.NewItem(files));
         }
