@@ -238,12 +238,11 @@ namespace AtlasPacker.Controls
             // A new Selection tied to the new atlas replaces the old one, so nothing from the
             // previous atlas stays selected.
             AtlasView.selection = new Selection(AtlasView._atlas);
-            AtlasView.BindToAtlas();
-
             // Views are rebuilt here, so an atlas set through a binding gets them as well as one
-            // set through the property. Reset drops all old views first, so the Add below builds
-            // views only for the new atlas items.
+            // set through the property. Reset drops all old views before the new atlas's preview
+            // index reaches them, so the Add below builds views only for the new atlas items.
             AtlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            AtlasView.BindToAtlas();
             AtlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, AtlasView.AtlasSource.Items));
         }
 
