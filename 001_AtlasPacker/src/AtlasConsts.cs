@@ -8,6 +8,6 @@ namespace AtlasPacker
         /// <summary>
         /// Written as a float literal, so it keeps only float precision.
         /// </summary>
-        public const float surfaceToulerance = 0.0000000001f;
+        public const float surfaceTolerance = 0.0000000001f;
     }
 }

@@ -854,7 +854,7 @@ namespace AtlasPacker
                 // the method.
                 var itemRotation = item.rotation;
                 item.rotation = 0;
-                // Resize texture to fit atlas dimmentions
+                // Resize texture to fit atlas dimensions
                 MagickGeometry geometry = new MagickGeometry((uint)item.AtlasPixelSize.X, (uint)item.AtlasPixelSize.Y);
                 geometry.IgnoreAspectRatio = true;
                 targetTexture.HasAlpha = false;
@@ -1145,7 +1145,7 @@ namespace AtlasPacker
                 ret.Add(new InterfaceMenuOption("Create new item", 5, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-add-image-52.png"));
                 ret.Add(new InterfaceMenuOption("Import textures", 6, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-import-52.png"));
                 ret.Add(new InterfaceMenuOption("Increase grid size", 3, @"/AtlasPacker;component/Resources/Images/Buttons/increase_grid.png"));
-                ret.Add(new InterfaceMenuOption("Decrease grid size", 4, @"/AtlasPacker;component/Resources/Images/Buttons/decrease_grig.png"));
+                ret.Add(new InterfaceMenuOption("Decrease grid size", 4, @"/AtlasPacker;component/Resources/Images/Buttons/decrease_grid.png"));
                 return ret;
             }
 
@@ -1159,10 +1159,10 @@ namespace AtlasPacker
                         AtlasPackerApp.project.RepackAsync(items, AtlasPackerApp.Callback);
                         break;
                     case 4:
-                        DecreasGridSize();
+                        DecreaseGridSize();
                         break;
                     case 3:
-                        IncreaseGridSizee();
+                        IncreaseGridSize();
                         break;
                     case 5:
                         NewItem();
@@ -1176,13 +1176,13 @@ namespace AtlasPacker
                 }
             }
 
-            private void IncreaseGridSizee()
+            private void IncreaseGridSize()
             {
                 grid.IncreaseSize();
                 UpdateUnitSize();
             }
 
-            private void DecreasGridSize()
+            private void DecreaseGridSize()
             {
                 grid.DecreaseSize();
                 UpdateUnitSize();

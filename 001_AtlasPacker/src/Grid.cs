@@ -160,7 +160,7 @@ namespace AtlasPacker
             return Set(item, X, Y, false);
         }
 
-        private bool Set(AtlasUnit item, float X, float Y, bool bOwerwrite = false)
+        private bool Set(AtlasUnit item, float X, float Y, bool bOverwrite = false)
         {
             int ix = (int)X;
             int iy = (int)Y;
@@ -180,7 +180,7 @@ namespace AtlasPacker
                 return false;
 
             //	Check if cells are free
-            if (item.Locked == false && bOwerwrite == false)
+            if (item.Locked == false && bOverwrite == false)
                 for (int x = ix; x < ix + item.Width; x++)
                     for (int y = iy; y < iy + item.Height; y++)
                     {

@@ -100,16 +100,16 @@ namespace AtlasPacker.Controls
 
         string currentPreviewPath = "";
 
-        public void LoadTexture(string previewTextrurePath)
+        public void LoadTexture(string previewTexturePath)
         {
             (BaseGrid.Background as SolidColorBrush).Color = AtlasUnitSource.BackgroundColor;
             // The background color is refreshed every call, even when loading is skipped because
             // the path is unchanged.
-            if (previewTextrurePath == currentPreviewPath)
+            if (previewTexturePath == currentPreviewPath)
                 return;
 
-            currentPreviewPath = previewTextrurePath;
-            TextureLoader.LoadTexture(previewTextrurePath, OnTextureLoaded);
+            currentPreviewPath = previewTexturePath;
+            TextureLoader.LoadTexture(previewTexturePath, OnTextureLoaded);
         }
 
         void OnTextureLoaded(BitmapSource texture)

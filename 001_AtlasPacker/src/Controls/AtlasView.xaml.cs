@@ -29,13 +29,13 @@ namespace AtlasPacker.Controls
         /// <summary>
         /// Group size property declaration
         /// </summary>
-        public static readonly DependencyProperty SizeProperty = DependencyProperty.Register("Size", typeof(Int32), typeof(AtlasView), new FrameworkPropertyMetadata(new PropertyChangedCallback(OnAtlaSizeChanged)));
+        public static readonly DependencyProperty SizeProperty = DependencyProperty.Register("Size", typeof(Int32), typeof(AtlasView), new FrameworkPropertyMetadata(new PropertyChangedCallback(OnAtlasSizeChanged)));
 
         /// <summary>
         /// Changing this rebinds collection and freeze handlers and resets the selection to the new
         /// atlas.
         /// </summary>
-        public static readonly DependencyProperty AtlasSourceProperty = DependencyProperty.Register("AtlasSource", typeof(AtlasUnit.Atlas), typeof(AtlasView), new FrameworkPropertyMetadata(new PropertyChangedCallback(OnAtlaSourceChanged)));
+        public static readonly DependencyProperty AtlasSourceProperty = DependencyProperty.Register("AtlasSource", typeof(AtlasUnit.Atlas), typeof(AtlasView), new FrameworkPropertyMetadata(new PropertyChangedCallback(OnAtlasSourceChanged)));
         /// <summary>
         /// Each change resizes the canvas to the scaled screen size times the atlas aspect's
         /// normalized width and height.
@@ -216,7 +216,7 @@ namespace AtlasPacker.Controls
             }));
         }
 
-        static void OnAtlaSizeChanged(DependencyObject dObject, DependencyPropertyChangedEventArgs args)
+        static void OnAtlasSizeChanged(DependencyObject dObject, DependencyPropertyChangedEventArgs args)
         {
             UpdateAtlasView(dObject as AtlasView);
         }
@@ -229,7 +229,7 @@ namespace AtlasPacker.Controls
             }
         }
 
-        static void OnAtlaSourceChanged(DependencyObject dObject, DependencyPropertyChangedEventArgs args)
+        static void OnAtlasSourceChanged(DependencyObject dObject, DependencyPropertyChangedEventArgs args)
         {
             var AtlasView = dObject as AtlasView;
             AtlasView.UnbindFromAtlas();

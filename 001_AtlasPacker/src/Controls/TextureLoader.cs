@@ -162,9 +162,9 @@ namespace AtlasPacker.Controls
 			set => m_Settings = value;
 		}
 
-		public static void LoadTexture(string previewTextrurePath, Action<BitmapSource> callback)
+		public static void LoadTexture(string previewTexturePath, Action<BitmapSource> callback)
 		{
-			queue.Enqueue(new Request(previewTextrurePath, callback, loaderObject.Settings, new Point(128, 128)));
+			queue.Enqueue(new Request(previewTexturePath, callback, loaderObject.Settings, new Point(128, 128)));
 
 			// The loader task starts only on the first request, taking the settings current at
 			// that moment.
