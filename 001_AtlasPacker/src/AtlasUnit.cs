@@ -113,7 +113,7 @@ namespace AtlasPacker
         }
 
         [Category("Transform")]
-        [Editor(typeof(MyRotationEditor), typeof(MyRotationEditor))]
+        [Editor(typeof(RotationEditor), typeof(RotationEditor))]
         public int Rotation
         {
             get
@@ -465,9 +465,9 @@ namespace AtlasPacker
                     case System.Collections.Specialized.NotifyCollectionChangedAction.Add:
                         foreach (var item in items)
                         {
-                            foreach (var name in e.NewItems)
+                            foreach (var texture in e.NewItems)
                             {
-                                item.textures.Add(new TextureInfo((TextureInfo)name));
+                                item.textures.Add(new TextureInfo((TextureInfo)texture));
                             }
                         }
 
@@ -487,11 +487,11 @@ namespace AtlasPacker
                         foreach (var item in items)
                         {
                             int idx = 0;
-                            foreach (TextureInfo str in e.NewItems)
+                            foreach (TextureInfo texture in e.NewItems)
                             {
                                 // Only the name is replaced; each unit keeps its own path and fill
                                 // color for that slot.
-                                item.textures[e.OldStartingIndex + idx].Name = str.Name;
+                                item.textures[e.OldStartingIndex + idx].Name = texture.Name;
                                 idx++;
                             }
                         }
@@ -561,7 +561,7 @@ namespace AtlasPacker
                     OnPropertyChanged("Items");
                 }
             }
-            float minimalUnitSize = 1;
+            float unitSize = 1;
 
             private Atlas()
             {
@@ -585,7 +585,7 @@ namespace AtlasPacker
             public Aspect Aspect { get => settings.Aspect;}
 
             [Browsable(false)]
-            public float UnitSize { get => minimalUnitSize; set { minimalUnitSize = value; OnPropertyChanged("UnitSize"); OnPropertyChanged("Aspect"); } }
+            public float UnitSize { get => unitSize; set { unitSize = value; OnPropertyChanged("UnitSize"); OnPropertyChanged("Aspect"); } }
 
             [Category("Baking")]
             public int Padding { get => settings.Padding; set { settings.Padding = value; } }
@@ -947,7 +947,7 @@ namespace AtlasPacker
             }
 
             [Browsable(false)]
-            public int MinimalElementWeight
+            public int MinimalElementWidth
             {
                 get
                 {

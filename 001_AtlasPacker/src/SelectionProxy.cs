@@ -23,7 +23,7 @@ namespace AtlasPacker
         public bool Locked { get => items[0].Locked; set => items.ForEach(item => item.Locked = value); }
 
         [Category("Transform")]
-        [Editor(typeof(MyRotationEditor), typeof(MyRotationEditor))]
+        [Editor(typeof(RotationEditor), typeof(RotationEditor))]
         public int Rotation { get => items[0].Rotation; set => items.ForEach(item => item.Rotation = value); }
 
         [Category("Size")]

@@ -32,15 +32,15 @@ namespace AtlasPacker
 
             AtlasUnitView unitView = new AtlasUnitView(item,scale);
 
-            Binding binding = new Binding("BackgroundColor");
-            binding.Source = item;
-            binding.Mode = BindingMode.OneWay;
+            Binding backgroundBinding = new Binding("BackgroundColor");
+            backgroundBinding.Source = item;
+            backgroundBinding.Mode = BindingMode.OneWay;
 
             SolidColorBrush scb = new SolidColorBrush(item.BackgroundColor);
             unitView.BaseGrid.Background = scb;
             // The brush is bound rather than the grid, so later BackgroundColor changes recolour
             // the existing brush without replacing it.
-            BindingOperations.SetBinding(scb, SolidColorBrush.ColorProperty, binding);
+            BindingOperations.SetBinding(scb, SolidColorBrush.ColorProperty, backgroundBinding);
 
             string textureName = "";
             textureName = atlas.GetPreviewTextureName();
@@ -105,35 +105,35 @@ namespace AtlasPacker
 
             // Two-way bindings let dragging or resizing the tile write converted unit values back
             // to the item; each binding gets its own converter holding the atlas and this view.
-            Binding binding1 = new Binding("X");
-            binding1.Source = item;
-            binding1.Mode = BindingMode.TwoWay;
-            binding1.Converter = new AtlasItemUnitConverter(atlas, unitView);
-            unitView.SetBinding(Canvas.LeftProperty, binding1);
+            Binding xBinding = new Binding("X");
+            xBinding.Source = item;
+            xBinding.Mode = BindingMode.TwoWay;
+            xBinding.Converter = new AtlasItemUnitConverter(atlas, unitView);
+            unitView.SetBinding(Canvas.LeftProperty, xBinding);
 
-            Binding binding2 = new Binding("Y");
-            binding2.Source = item;
-            binding2.Mode = BindingMode.TwoWay;
-            binding2.Converter = new AtlasItemUnitConverter(atlas,unitView);
-            unitView.SetBinding(Canvas.TopProperty, binding2);
+            Binding yBinding = new Binding("Y");
+            yBinding.Source = item;
+            yBinding.Mode = BindingMode.TwoWay;
+            yBinding.Converter = new AtlasItemUnitConverter(atlas,unitView);
+            unitView.SetBinding(Canvas.TopProperty, yBinding);
 
-            Binding binding3 = new Binding("Width");
-            binding3.Source = item;
-            binding3.Mode = BindingMode.TwoWay;
-            binding3.Converter = new AtlasItemUnitConverter(atlas, unitView);
-            unitView.SetBinding(Canvas.WidthProperty, binding3);
+            Binding widthBinding = new Binding("Width");
+            widthBinding.Source = item;
+            widthBinding.Mode = BindingMode.TwoWay;
+            widthBinding.Converter = new AtlasItemUnitConverter(atlas, unitView);
+            unitView.SetBinding(Canvas.WidthProperty, widthBinding);
 
-            Binding binding4 = new Binding("Height");
-            binding4.Source = item;
-            binding4.Mode = BindingMode.TwoWay;
-            binding4.Converter = new AtlasItemUnitConverter(atlas, unitView);
-            unitView.SetBinding(Canvas.HeightProperty, binding4);
+            Binding heightBinding = new Binding("Height");
+            heightBinding.Source = item;
+            heightBinding.Mode = BindingMode.TwoWay;
+            heightBinding.Converter = new AtlasItemUnitConverter(atlas, unitView);
+            unitView.SetBinding(Canvas.HeightProperty, heightBinding);
 
-            Binding binding5 = new Binding("Locked");
-            binding5.Source = item;
-            binding5.Mode = BindingMode.OneWay;
-            binding5.Converter = new System.Windows.Controls.BooleanToVisibilityConverter();
-            unitView.LockingIndicator.SetBinding(UIElement.VisibilityProperty, binding5);
+            Binding lockedBinding = new Binding("Locked");
+            lockedBinding.Source = item;
+            lockedBinding.Mode = BindingMode.OneWay;
+            lockedBinding.Converter = new System.Windows.Controls.BooleanToVisibilityConverter();
+            unitView.LockingIndicator.SetBinding(UIElement.VisibilityProperty, lockedBinding);
 
             // A UnitSize change does not come from the item, so the four geometry bindings are
             // re-read by hand to rescale the tile.

@@ -67,7 +67,7 @@ namespace AtlasPacker.Controls
         /// <summary>
         /// A left press outside every tile clears the selection; a press on any tile keeps it.
         /// </summary>
-        private void CheckDopeClick()
+        private void CheckEmptySpaceClick()
         {
             foreach (var v in _views)
             {
@@ -105,8 +105,8 @@ namespace AtlasPacker.Controls
         }
         static void OnPreviewTextureIndexChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var AtlasView = d as AtlasView;
-            foreach (var v in AtlasView._views)
+            var atlasView = d as AtlasView;
+            foreach (var v in atlasView._views)
             {
                 // Every tile reloads from the texture at the new index; LoadTexture skips a tile
                 // whose path is unchanged.
@@ -121,10 +121,10 @@ namespace AtlasPacker.Controls
 
         private static void OnAspectChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var AtlasView = d as AtlasView;
+            var atlasView = d as AtlasView;
             // Dereferences AtlasSource, so this runs only once an atlas is set.
-            AtlasView.targetCanvas.SetValue(WidthProperty, (double)AtlasView.GetScreenSize() * AtlasView.AtlasSource.Aspect.NormalizedWidth);
-            AtlasView.targetCanvas.SetValue(HeightProperty, (double)AtlasView.GetScreenSize() * AtlasView.AtlasSource.Aspect.NormalizedHeight);
+            atlasView.targetCanvas.SetValue(WidthProperty, (double)atlasView.GetScreenSize() * atlasView.AtlasSource.Aspect.NormalizedWidth);
+            atlasView.targetCanvas.SetValue(HeightProperty, (double)atlasView.GetScreenSize() * atlasView.AtlasSource.Aspect.NormalizedHeight);
         }
         void ClearView()
         {
@@ -180,25 +180,25 @@ namespace AtlasPacker.Controls
                 _atlas.OnAsyncFinished -= new AtlasUnit.Atlas.FreezeDelegate(_atlas_OnFreeze);
                 _atlas.OnAsyncFinished += new AtlasUnit.Atlas.FreezeDelegate(_atlas_OnFreeze);
 
-                var AspectBinding = new Binding("Aspect")
+                var aspectBinding = new Binding("Aspect")
                 {
                     Source = _atlas,
                     Mode = BindingMode.OneWay,
                 };
-                var SizeBinding = new Binding("PreviewTextureName")
+                var previewTextureBinding = new Binding("PreviewTextureName")
                 {
                     Source = _atlas,
                     Mode = BindingMode.OneWay,
                 };
-                var DesignSizeBinding = new Binding("Size")
+                var sizeBinding = new Binding("Size")
                 {
                     Source = _atlas,
                     Mode = BindingMode.OneWay,
                 };
 
-                SetBinding(AspectProperty, AspectBinding);
-                SetBinding(PreviewTextureIndexProperty, SizeBinding);
-                SetBinding(SizeProperty, DesignSizeBinding);
+                SetBinding(AspectProperty, aspectBinding);
+                SetBinding(PreviewTextureIndexProperty, previewTextureBinding);
+                SetBinding(SizeProperty, sizeBinding);
 
                 FocusOnCenter();
             }
@@ -231,19 +231,19 @@ namespace AtlasPacker.Controls
 
         static void OnAtlasSourceChanged(DependencyObject dObject, DependencyPropertyChangedEventArgs args)
         {
-            var AtlasView = dObject as AtlasView;
-            AtlasView.UnbindFromAtlas();
+            var atlasView = dObject as AtlasView;
+            atlasView.UnbindFromAtlas();
 
-            AtlasView._atlas = dObject.GetValue(AtlasSourceProperty) as AtlasUnit.Atlas;
+            atlasView._atlas = dObject.GetValue(AtlasSourceProperty) as AtlasUnit.Atlas;
             // A new Selection tied to the new atlas replaces the old one, so nothing from the
             // previous atlas stays selected.
-            AtlasView.selection = new Selection(AtlasView._atlas);
+            atlasView.selection = new Selection(atlasView._atlas);
             // Views are rebuilt here, so an atlas set through a binding gets them as well as one
             // set through the property. Reset drops all old views before the new atlas's preview
             // index reaches them, so the Add below builds views only for the new atlas items.
-            AtlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-            AtlasView.BindToAtlas();
-            AtlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, AtlasView.AtlasSource.Items));
+            atlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            atlasView.BindToAtlas();
+            atlasView.RebuildView(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, atlasView.AtlasSource.Items));
         }
 
         private void _atlas_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -356,25 +356,25 @@ namespace AtlasPacker.Controls
                 ClearView();
                 return;
             }
-            var odItems = e.OldItems;
+            var oldItems = e.OldItems;
             // A copy, because the event's NewItems list is read-only and a move is taken out of it.
-            var niItems = e.NewItems == null ? null : new System.Collections.ArrayList(e.NewItems);
+            var newItems = e.NewItems == null ? null : new System.Collections.ArrayList(e.NewItems);
 
-            if (odItems != null)
+            if (oldItems != null)
             {
-                foreach (var od in odItems)
+                foreach (var oldItem in oldItems)
                 {
-                    if (od != null)
+                    if (oldItem != null)
                     {
                         // An item in both old and new lists is a move. It is taken out of the new
                         // list so its view is neither removed nor rebuilt.
-                        if (niItems != null && niItems.Contains(od))
-                            niItems.Remove(od);
-                        else if (!AtlasSource.Items.Contains<object>(od))
+                        if (newItems != null && newItems.Contains(oldItem))
+                            newItems.Remove(oldItem);
+                        else if (!AtlasSource.Items.Contains<object>(oldItem))
                         {
-                            RemoveView(od as AtlasUnit);
+                            RemoveView(oldItem as AtlasUnit);
 
-                            selection.Remove(od as AtlasUnit);
+                            selection.Remove(oldItem as AtlasUnit);
                             InvokeOnSelectionChanged();
                         }
                     }
@@ -385,11 +385,11 @@ namespace AtlasPacker.Controls
             {
                 // Only items not in the old list get views; CreateView also skips units that
                 // already have a view.
-                foreach (var na in niItems)
+                foreach (var newItem in newItems)
                 {
-                    if (na != null)
-                        if (odItems == null || !odItems.Contains(na))
-                            CreateView(na as AtlasUnit);
+                    if (newItem != null)
+                        if (oldItems == null || !oldItems.Contains(newItem))
+                            CreateView(newItem as AtlasUnit);
                 }
             }
         }
@@ -451,13 +451,13 @@ namespace AtlasPacker.Controls
                 foreach(var v in selection.selectedObjects)
                 {
                     var atlasViewUnit = _views[v];
-                    var dopeLeft = Canvas.GetLeft(atlasViewUnit);
-                    var dopeTop = Canvas.GetTop(atlasViewUnit);
+                    var left = Canvas.GetLeft(atlasViewUnit);
+                    var top = Canvas.GetTop(atlasViewUnit);
 
                     // The offset from the last event is added to each selected tile's position,
                     // moving the group by the same delta.
-                    Canvas.SetLeft(atlasViewUnit, currCoords.X - captureCoords.X + dopeLeft);
-                    Canvas.SetTop(atlasViewUnit, currCoords.Y - captureCoords.Y + dopeTop);
+                    Canvas.SetLeft(atlasViewUnit, currCoords.X - captureCoords.X + left);
+                    Canvas.SetTop(atlasViewUnit, currCoords.Y - captureCoords.Y + top);
                 }
                 // The capture point moves forward each event, so the next delta is measured from
                 // here.
@@ -477,7 +477,7 @@ namespace AtlasPacker.Controls
         {
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                CheckDopeClick();
+                CheckEmptySpaceClick();
             }
         }
 
@@ -489,17 +489,17 @@ namespace AtlasPacker.Controls
             }
 
             if (e.Key == Key.OemMinus)
-                AddWeight(-1);
+                AddWidth(-1);
             if (e.Key == Key.OemPlus)
-                AddWeight(1);
+                AddWidth(1);
         }
 
-        private void AddWeight(int v)
+        private void AddWidth(int v)
         {
-            foreach(var dope in GetSelection())
+            foreach(var unit in GetSelection())
             {
                 // The minus and plus keys change each selected unit's width by one.
-                dope.Width += v;
+                unit.Width += v;
             }
         }
 
@@ -547,9 +547,9 @@ namespace AtlasPacker.Controls
 
             selection.Select(r);
 
-            foreach (var dope in selection.selectedObjects)
+            foreach (var unit in selection.selectedObjects)
             {
-                _views[dope].Selected = true;
+                _views[unit].Selected = true;
             }
 
             InvokeOnSelectionChanged();

@@ -46,7 +46,7 @@ namespace AtlasPacker.Forms
 
             // When no presets are saved, the selector shows one default preset that is not stored
             // in ListOfPresets.
-            SetSupplicantToDataSource(AtlasPackerApp.Settings.ListOfPresets.Count == 0);
+            SetPresetSelectorSource(AtlasPackerApp.Settings.ListOfPresets.Count == 0);
         }
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
@@ -76,14 +76,14 @@ namespace AtlasPacker.Forms
             }
             // Reached when the list was already empty or the removal emptied the selector. Falls
             // back to the unsaved default.
-            SetSupplicantToDataSource(true);
+            SetPresetSelectorSource(true);
 
         }
 
-        private void SetSupplicantToDataSource(bool bSet)
+        private void SetPresetSelectorSource(bool bUseDefault)
         {
             var source = AtlasPackerApp.Settings.ListOfPresets;
-            if (bSet)
+            if (bUseDefault)
             {
                 source = new System.Collections.ObjectModel.ObservableCollection<AtlasSettings>();
                 source.Add(AtlasSettings.DefaultSettings());
@@ -111,7 +111,7 @@ namespace AtlasPacker.Forms
                 // The dialog's DataContext is the CurrentPreset passed in above.
                 CurrentPreset = new AtlasSettings(((AtlasSettings)d.DataContext));
                 AtlasPackerApp.Settings.ListOfPresets.Add(CurrentPreset);
-                SetSupplicantToDataSource(false);
+                SetPresetSelectorSource(false);
                 // The new preset was appended, so it is the last item. This overrides the index
                 // the rebind just set.
                 PresetSelector.SelectedIndex = AtlasPackerApp.Settings.ListOfPresets.Count - 1;

@@ -52,12 +52,12 @@ namespace AtlasPacker.Forms
                         
                 }
             }
-            var bindingY = new Binding("Value")
+            var valueBinding = new Binding("Value")
             {
                 Source = propertyItem,
                 Mode = propertyItem.IsReadOnly ? BindingMode.OneWay : BindingMode.TwoWay
             };
-            BindingOperations.SetBinding(this, ValueProperty, bindingY);
+            BindingOperations.SetBinding(this, ValueProperty, valueBinding);
             return this;
         }
         #endregion

@@ -561,12 +561,12 @@ namespace AtlasPacker
         // Donation block
         public bool Donate
         {
-            get { return (bool)GetValue(MyPropertyProperty); }
-            set { SetValue(MyPropertyProperty, value); }
+            get { return (bool)GetValue(DonateProperty); }
+            set { SetValue(DonateProperty, value); }
         }
 
-        // Using a DependencyProperty as the backing store for MyProperty.  This enables animation, styling, binding, etc...
-        public static readonly DependencyProperty MyPropertyProperty =
+        // Using a DependencyProperty as the backing store for Donate.  This enables animation, styling, binding, etc...
+        public static readonly DependencyProperty DonateProperty =
             DependencyProperty.Register("Donate", typeof(bool), typeof(AtlasPacker.MainWindow), new PropertyMetadata(false));
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace AtlasPacker
     /// <summary>
     /// Offers the four right-angle rotations.
     /// </summary>
-    public class MyRotationEditor : ITypeEditor
+    public class RotationEditor : ITypeEditor
     {
         public FrameworkElement ResolveEditor(PropertyItem propertyItem)
         {
