@@ -378,11 +378,11 @@ namespace AtlasPacker
         public List<InterfaceMenuOption> GetMenuOptions()
         {
             var ret = new List<InterfaceMenuOption>();
-            // IDs 1 to 4 match the cases in ExecuteCommand.
-            ret.Add(new InterfaceMenuOption("Delete (Del)", 1, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-delete-32.png"));
-            ret.Add(new InterfaceMenuOption("Lock/Unlock", 2, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-lock-32.png"));
-            ret.Add(new InterfaceMenuOption("Increase size (+)", 3, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-plus-math-32.png"));
-            ret.Add(new InterfaceMenuOption("Decrease size (-)", 4, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-subtract-32.png"));
+            // Each id matches a case in ExecuteCommand.
+            ret.Add(new InterfaceMenuOption("Delete (Del)", AppCommands.CMD_DELETE, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-delete-32.png"));
+            ret.Add(new InterfaceMenuOption("Lock/Unlock", AppCommands.CMD_LOCK, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-lock-32.png"));
+            ret.Add(new InterfaceMenuOption("Increase size (+)", AppCommands.CMD_INCREASE, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-plus-math-32.png"));
+            ret.Add(new InterfaceMenuOption("Decrease size (-)", AppCommands.CMD_DECREASE, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-subtract-32.png"));
             return ret;
         }
 
@@ -392,20 +392,20 @@ namespace AtlasPacker
             {
                 default:
                     return;
-                case 1:
+                case AppCommands.CMD_DELETE:
                     atlas.DeleteItem(this);
                     break;
-                case 2:
+                case AppCommands.CMD_LOCK:
                     Locked = !Locked;
                     break;
-                case 3:
+                case AppCommands.CMD_INCREASE:
                     // Width is set before Height, and each setter clamps values below 1 to 1.
                     Aspect newSize = new Aspect(this.Width, this.Height);
                     newSize.Increase();
                     this.Width = newSize.Width;
                     this.Height = newSize.Height;
                     break;
-                case 4:
+                case AppCommands.CMD_DECREASE:
                     Aspect newSize2 = new Aspect(this.Width, this.Height);
                     newSize2.Decrease();
                     this.Width = newSize2.Width;
@@ -1140,12 +1140,12 @@ namespace AtlasPacker
             public List<InterfaceMenuOption> GetMenuOptions()
             {
                 var ret = new List<InterfaceMenuOption>();
-                // Only 3 to 6 are offered here. ExecuteCommand also accepts 8, which repacks
-                // through the dialog, and 7, which does nothing.
-                ret.Add(new InterfaceMenuOption("Create new item", 5, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-add-image-52.png"));
-                ret.Add(new InterfaceMenuOption("Import textures", 6, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-import-52.png"));
-                ret.Add(new InterfaceMenuOption("Increase grid size", 3, @"/AtlasPacker;component/Resources/Images/Buttons/increase_grid.png"));
-                ret.Add(new InterfaceMenuOption("Decrease grid size", 4, @"/AtlasPacker;component/Resources/Images/Buttons/decrease_grid.png"));
+                // Only these four are offered here. ExecuteCommand also accepts CMD_REPACK, which
+                // repacks through the dialog, and CMD_PACK_SELECTED, which does nothing.
+                ret.Add(new InterfaceMenuOption("Create new item", AppCommands.CMD_NEW_ITEM, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-add-image-52.png"));
+                ret.Add(new InterfaceMenuOption("Import textures", AppCommands.CMD_IMPORT, @"/AtlasPacker;component/Resources/Images/Buttons/icons8-import-52.png"));
+                ret.Add(new InterfaceMenuOption("Increase grid size", AppCommands.CMD_INCREASE, @"/AtlasPacker;component/Resources/Images/Buttons/increase_grid.png"));
+                ret.Add(new InterfaceMenuOption("Decrease grid size", AppCommands.CMD_DECREASE, @"/AtlasPacker;component/Resources/Images/Buttons/decrease_grid.png"));
                 return ret;
             }
 
@@ -1155,23 +1155,23 @@ namespace AtlasPacker
                 {
                     default:
                         return;
-                    case 8:
+                    case AppCommands.CMD_REPACK:
                         AtlasPackerApp.project.RepackAsync(items, AtlasPackerApp.Callback);
                         break;
-                    case 4:
+                    case AppCommands.CMD_DECREASE:
                         DecreaseGridSize();
                         break;
-                    case 3:
+                    case AppCommands.CMD_INCREASE:
                         IncreaseGridSize();
                         break;
-                    case 5:
+                    case AppCommands.CMD_NEW_ITEM:
                         NewItem();
                         break;
-                    case 6:
+                    case AppCommands.CMD_IMPORT:
                         if (Project.CurrentProject != null)
                             Project.CurrentProject.ImportFromFiles();
                         break;
-                    case 7:
+                    case AppCommands.CMD_PACK_SELECTED:
                         break;
                 }
             }

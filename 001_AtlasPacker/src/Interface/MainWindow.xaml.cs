@@ -397,7 +397,7 @@ namespace AtlasPacker
                 var selection = atlasViewControl.GetSelection();
                 foreach (var item in selection)
                 {
-                    item.ExecuteCommand(4);
+                    item.ExecuteCommand(AppCommands.CMD_DECREASE);
                 }
             }
             else if (e.Key == Key.OemPlus && !project.Atlas.IsFrozen)
@@ -405,7 +405,7 @@ namespace AtlasPacker
                 var selection = atlasViewControl.GetSelection();
                 foreach (var item in selection)
                 {
-                    item.ExecuteCommand(3);
+                    item.ExecuteCommand(AppCommands.CMD_INCREASE);
                 }
             }
             else if (e.Key == Key.Return && !project.Atlas.IsFrozen)
