@@ -160,11 +160,8 @@ namespace AtlasPacker
 
         public TextureInfo GetTexture(string textureID)
         {
-             // Null when no texture has that name.
-             TextureInfo ret = textures.Find(p => p.Name == textureID);
-            if (ret != null) return ret;
-
-            return null;
+            // Null when no texture has that name.
+            return textures.Find(p => p.Name == textureID);
         }
         public TextureInfo GetTexture(int textureIndex)
         {
@@ -680,12 +677,7 @@ namespace AtlasPacker
                     int processedUnits = 0;
                     for (int t = 0; t < OutTextureNames.Count; ++t)
                     {
-                        MagickImage texture = null;
-                        texture = new MagickImage(ConvertColor(OutTextureNames[t].BackgroundColor), (uint)TargetWidth, (uint)TargetHeight);
-                        if (texture == null)
-                        {
-                            texture.Dispose(); return;
-                        }
+                        MagickImage texture = new MagickImage(ConvertColor(OutTextureNames[t].BackgroundColor), (uint)TargetWidth, (uint)TargetHeight);
                         string outName = GetOutTextureName(t);
                         if (!IsValidName(outName))
                         {
@@ -720,11 +712,6 @@ namespace AtlasPacker
             private void WriteMergedFileInfo()
             {
                 var textWriter = new System.IO.StreamWriter(DestinationFolder + "\\" + DestinationObjectName + ".xml");
-                if (textWriter == null)
-                {
-                    textWriter.Dispose();
-                    return;
-                }
                 // string.Format in TransformToXml uses the thread's current culture, so the
                 // decimal separator is forced to "." whatever the locale. The change stays on this
                 // thread afterwards.
@@ -843,11 +830,6 @@ namespace AtlasPacker
                 // and rotated alongside the color image and copied back, so transparency survives
                 // both steps.
                 alpha.Alpha(AlphaAction.Extract);
-                if (targetTexture == null)
-                {
-                    targetTexture.Dispose();
-                    return;
-                }
                 // AtlasPixelSize reads Width and Height, which swap with rotation. Zeroing it
                 // gives the unrotated pixel size, so the image is resized first and rotated
                 // afterwards and ends up with the rotated footprint. It is restored at the end of
@@ -1127,8 +1109,7 @@ namespace AtlasPacker
                         i++;
                         // The object name always comes from the unit's first texture. That texture
                         // always has a file, since each unit starts with i below the file count.
-                        var fileLocation = System.IO.Path.GetFileNameWithoutExtension(unit.textures.First().Path);
-                        unit.ObjectName = fileLocation;
+                        unit.ObjectName = System.IO.Path.GetFileNameWithoutExtension(unit.textures.First().Path);
                     }
                     Add(unit, true);
                     ret.Add(unit);

@@ -34,7 +34,7 @@ namespace AtlasPacker
                         // Both layouts are row-major, so each cell moves from index y*oldWidth+x
                         // to y*newWidth+x; cells outside the overlap of the old and new sizes are
                         // dropped and the rest start empty.
-                        cells[y * newWidth + x] = oldCells[y * (int)oldWidth + x];
+                        cells[y * newWidth + x] = oldCells[y * oldWidth + x];
                     }
                 }
             }
@@ -46,8 +46,7 @@ namespace AtlasPacker
         {
             // The new ratio keeps the current scale; e.g. a 2:1 normalized aspect at scale 3
             // becomes 6x3, and the cells that still fit are kept.
-            Aspect localAspect = new Aspect(newAspect.NormalizedWidth * aspect.Scale, newAspect.NormalizedHeight * aspect.Scale);
-            aspect = localAspect;
+            aspect = new Aspect(newAspect.NormalizedWidth * aspect.Scale, newAspect.NormalizedHeight * aspect.Scale);
             Resize(aspect.Width, aspect.Height);
         }
 

@@ -42,8 +42,7 @@ namespace AtlasPacker
             // the existing brush without replacing it.
             BindingOperations.SetBinding(scb, SolidColorBrush.ColorProperty, backgroundBinding);
 
-            string textureName = "";
-            textureName = atlas.GetPreviewTextureName();
+            string textureName = atlas.GetPreviewTextureName();
             // A null preview name becomes empty so GetTexture always receives a string; a missing
             // texture just leaves the image unloaded.
             textureName = textureName == null ? string.Empty : textureName;
@@ -90,7 +89,6 @@ namespace AtlasPacker
             rotBinding.Source = item;
             rotBinding.Mode = BindingMode.OneWay;
 
-            Transform ts = unitView.Image.RenderTransform;
             RotateTransform rt = new RotateTransform(0);
 
             // LayoutTransform is used instead of RenderTransform so a rotated image is measured

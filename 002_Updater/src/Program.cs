@@ -61,13 +61,6 @@ namespace Updater
             string zipfolder = Path.GetDirectoryName(value);
             ZipArchive archive = ZipFile.OpenRead(value);
 
-            if (archive == null)
-            {
-                archive.Dispose();
-
-                return;
-            }
-
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
                 string buildpath = Path.Combine(zipfolder, entry.FullName);

@@ -326,7 +326,6 @@ namespace AtlasPacker
         {
             this.Activate();
             this.Focusable = true;
-            var focusedElement = Keyboard.FocusedElement;
             Keyboard.ClearFocus();
             Keyboard.Focus(this);
 
